@@ -111,7 +111,7 @@ namespace GarlaLia
             }
         }
 
-        private static string RunHelperCmd(string exe, string args)
+        internal static string RunHelperCmd(string exe, string args)
         {
             try
             {
