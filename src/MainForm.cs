@@ -96,7 +96,7 @@ namespace GarlaLia
             tray.ContextMenuStrip.Items.Add("Open", null, (s, e) => OpenWindow());
             tray.ContextMenuStrip.Items.Add(trayConnect);
             tray.ContextMenuStrip.Items.Add("Exit", null, (s, e) => Close());
-            trayConnect.Click += (s, e) => { ToggleConnection(); PostState(); };
+            trayConnect.Click += (s, e) => { ToggleConnection(); PostState(StateJson()); };
             tray.DoubleClick += (s, e) => OpenWindow();
             tray.Visible = !selfTest;
             FormClosed += (s, e) => tray.Dispose();
@@ -186,6 +186,11 @@ namespace GarlaLia
                         : ActivateLicense(email, code) ? "Pro is active. Thank you!" : "The licence could not be activated.";
                     break;
             }
+            return StateJson();
+        }
+
+        private string StateJson()
+        {
             return serializer.Serialize(new
             {
                 Servers,
@@ -200,9 +205,9 @@ namespace GarlaLia
             });
         }
 
-        private void PostState(string stateJson = null)
+        private void PostState(string stateJson)
         {
-            if (webView.CoreWebView2 != null) webView.CoreWebView2.PostWebMessageAsJson(stateJson ?? HandleWebMessage("{\"cmd\":\"state\"}"));
+            if (webView.CoreWebView2 != null) webView.CoreWebView2.PostWebMessageAsJson(stateJson);
         }
 
         public void SelectServer(string code)
