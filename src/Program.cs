@@ -167,7 +167,7 @@ namespace GarlaLia
                     }
                 }
 
-                if (!File.Exists(targetWg))
+                if (!File.Exists(targetWg) && MainForm.IsValidWireGuardSignature(Path.Combine(extractDir, "wireguard.exe")))
                 {
                     targetWg = Path.Combine(extractDir, "wireguard.exe");
                 }
@@ -357,7 +357,8 @@ namespace GarlaLia
                 string wgExe = @"C:\Program Files\WireGuard\wireguard.exe";
                 if (!File.Exists(wgExe))
                 {
-                    wgExe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SWEEPRVPN", "wg_extract", "WireGuard", "wireguard.exe");
+                    string extractedWg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SWEEPRVPN", "wg_extract", "WireGuard", "wireguard.exe");
+                    if (MainForm.IsValidWireGuardSignature(extractedWg)) wgExe = extractedWg;
                 }
 
                 // Stop service, uninstall, and drop split-tunnel lockdown rules (restore normal DNS)

@@ -13,6 +13,7 @@ namespace GarlaLia.Tests
     {
         static readonly string Exe = typeof(Program).Assembly.Location;
         static readonly string Conf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SWEEPRVPN", "lanvaria0.conf");
+        static readonly string ExtractedWg = Path.Combine(Path.GetDirectoryName(Conf), "wg_extract", "WireGuard", "wireguard.exe");
 
         static GarlaLiaTests()
         {
@@ -25,6 +26,16 @@ namespace GarlaLia.Tests
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        // An unsigned wireguard.exe where the helper extracts WireGuard; it writes its arguments to the returned file if run.
+        static string PlantUnsignedWireGuard(string dir)
+        {
+            string ran = Path.Combine(dir, "wg-ran.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(ExtractedWg));
+            File.WriteAllText(ExtractedWg, "#!/bin/sh\necho \"$1\" >> \"" + ran + "\"\n");
+            Process.Start("chmod", "+x \"" + ExtractedWg + "\"").WaitForExit();
+            return ran;
         }
 
         static int Run(string args, string workDir)
@@ -68,15 +79,33 @@ namespace GarlaLia.Tests
         {
             string dir = TempDir(), conf = Path.Combine(dir, "test.conf");
             File.WriteAllText(conf, "[Peer]\r\nAllowedIPs = 0.0.0.0/0, 10.64.0.0/16\r\n");
-            Assert.Equal(0, Run("--elevated-connect \"" + conf + "\"", dir));
+            string ran = PlantUnsignedWireGuard(dir);
+            try
+            {
+                Assert.Equal(0, Run("--elevated-connect \"" + conf + "\"", dir));
+            }
+            finally
+            {
+                File.Delete(ExtractedWg);
+            }
             string script = File.ReadAllText(Path.Combine(dir, @"C:\Program Files\WireGuard", "lanvaria_switch.cmd"));
             Assert.Contains("\"" + conf + "\"", script);
+            Assert.False(File.Exists(ran), "the unsigned wireguard.exe ran");
         }
 
         [Fact]
-        public void ElevatedDisconnectExitsZero()
+        public void ElevatedDisconnectExitsZeroRunningNothingUnsigned()
         {
-            Assert.Equal(0, Run("--elevated-disconnect", TempDir()));
+            string dir = TempDir(), ran = PlantUnsignedWireGuard(dir);
+            try
+            {
+                Assert.Equal(0, Run("--elevated-disconnect", dir));
+            }
+            finally
+            {
+                File.Delete(ExtractedWg);
+            }
+            Assert.False(File.Exists(ran), "the unsigned wireguard.exe ran");
         }
 
         [Fact]
