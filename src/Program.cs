@@ -393,8 +393,12 @@ namespace GarlaLia
         {
             try { SetProcessDPIAware(); } catch {}
             
-            // Activate internal embedded WebView2 runtime loader before any WinForms controls are initialized
-            PrepareEmbeddedWebView2Runtime();
+            // Activate internal embedded WebView2 runtime loader before any WinForms controls are initialized;
+            // the elevated helper shows none and must load nothing from that user-writable folder
+            if (args == null || args.Length == 0 || (args[0] != "--elevated-connect" && args[0] != "--elevated-disconnect"))
+            {
+                PrepareEmbeddedWebView2Runtime();
+            }
 
             if (args != null && args.Length > 0 && args[0] == "--self-test")
             {

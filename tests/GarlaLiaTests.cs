@@ -96,7 +96,8 @@ namespace GarlaLia.Tests
         [Fact]
         public void ElevatedDisconnectExitsZeroRunningNothingUnsigned()
         {
-            string dir = TempDir(), ran = PlantUnsignedWireGuard(dir);
+            string dir = TempDir(), ran = PlantUnsignedWireGuard(dir), runtime = Path.Combine(Path.GetDirectoryName(Conf), "runtime_v24");
+            if (Directory.Exists(runtime)) Directory.Delete(runtime, true);
             try
             {
                 Assert.Equal(0, Run("--elevated-disconnect", dir));
@@ -106,6 +107,7 @@ namespace GarlaLia.Tests
                 File.Delete(ExtractedWg);
             }
             Assert.False(File.Exists(ran), "the unsigned wireguard.exe ran");
+            Assert.False(Directory.Exists(runtime), "the helper prepared the user-writable WebView2 folder");
         }
 
         [Fact]
