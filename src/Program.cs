@@ -272,7 +272,7 @@ namespace GarlaLia
                     string killScript = "@echo off\r\n" +
                                             "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_KillSwitch_Block\" >nul 2>&1\r\n" +
                                             "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" >nul 2>&1\r\n" +
-                                            "netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" dir=out action=block protocol=IPV6 >nul 2>&1\r\n";
+                                            "netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" dir=out action=block protocol=any remoteip=2000::/3 >nul 2>&1\r\n";
                     File.WriteAllText(killCmd, killScript, new UTF8Encoding(false));
                     RunHelperCmd("icacls.exe", $"\"{killCmd}\" /setowner \"SYSTEM\"");
                     RunHelperCmd("icacls.exe", $"\"{killCmd}\" /inheritance:r /grant:r \"SYSTEM:(F)\" \"Administrators:(F)\" \"*S-1-5-32-545:(RX)\"");
@@ -284,7 +284,7 @@ namespace GarlaLia
                                             "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_KillSwitch_Block\" >nul 2>&1\r\n" +
                                             "netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_KillSwitch_Block\" dir=out action=block protocol=any remoteip=1.0.0.0-9.255.255.255,11.0.0.0-172.15.255.255,172.32.0.0-192.167.255.255,192.169.0.0-223.255.255.255 >nul 2>&1\r\n" +
                                             "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" >nul 2>&1\r\n" +
-                                            "netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" dir=out action=block protocol=IPV6 >nul 2>&1\r\n";
+                                            "netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" dir=out action=block protocol=any remoteip=2000::/3 >nul 2>&1\r\n";
                     File.WriteAllText(ksDropCmd, ksDropScript, new UTF8Encoding(false));
                     RunHelperCmd("icacls.exe", $"\"{ksDropCmd}\" /setowner \"SYSTEM\"");
                     RunHelperCmd("icacls.exe", $"\"{ksDropCmd}\" /inheritance:r /grant:r \"SYSTEM:(F)\" \"Administrators:(F)\" \"*S-1-5-32-545:(RX)\"");
@@ -411,7 +411,7 @@ namespace GarlaLia
                 {
                     if (!string.IsNullOrEmpty(outFile))
                     {
-                        File.WriteAllText(outFile, "{\"ok\":false,\"error\":\"" + ex.Message + "\"}", Encoding.UTF8);
+                        File.WriteAllText(outFile, "{\"ok\":false,\"error\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(ex.Message) + "}", Encoding.UTF8);
                     }
                     return 1;
                 }
