@@ -148,7 +148,7 @@ namespace GarlaLia
 
                 string extractDir = Path.Combine(dir, "wg_extract", "WireGuard");
                 string targetWg = Path.Combine(wgDir, "wireguard.exe");
-                string targetWgDll = Path.Combine(wgDir, "wg.exe");
+                string targetWgCli = Path.Combine(wgDir, "wg.exe");
 
                 if (!File.Exists(targetWg) && File.Exists(Path.Combine(extractDir, "wireguard.exe")))
                 {
@@ -158,12 +158,12 @@ namespace GarlaLia
                         File.Copy(src, targetWg, true);
                     }
                 }
-                if (!File.Exists(targetWgDll) && File.Exists(Path.Combine(extractDir, "wg.exe")))
+                if (!File.Exists(targetWgCli) && File.Exists(Path.Combine(extractDir, "wg.exe")))
                 {
                     string src = Path.Combine(extractDir, "wg.exe");
                     if (MainForm.IsValidWireGuardSignature(src))
                     {
-                        File.Copy(src, targetWgDll, true);
+                        File.Copy(src, targetWgCli, true);
                     }
                 }
 
@@ -201,7 +201,7 @@ namespace GarlaLia
 
                 // Protect profile config permissions from wireguard.exe native re-ACL overrides and apply DNS / IPv6 leak-proof firewall lockdown
                 bool isLockdown = false;
-                string lanExceptionsRange = "0.0.0.0-1.0.0.0,1.0.0.3-1.1.1.0,1.1.1.3-10.64.0.0,10.64.0.2-126.255.255.255,128.0.0.0-255.255.255.255";
+                string dnsLeakBlockRange = "0.0.0.0-1.0.0.0,1.0.0.3-1.1.1.0,1.1.1.3-10.64.0.0,10.64.0.2-126.255.255.255,128.0.0.0-255.255.255.255";
                 try
                 {
                     string confTxt = File.ReadAllText(targetConf, Encoding.UTF8);
@@ -217,8 +217,8 @@ namespace GarlaLia
                 RunHelperCmd("netsh.exe", "advfirewall firewall delete rule name=\"LANVARIA_VPN_Block_DNS_Leak_TCP\"");
                 if (isLockdown)
                 {
-                    RunHelperCmd("netsh.exe", $"advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_UDP\" dir=out action=block protocol=UDP remoteport=53 remoteip={lanExceptionsRange}");
-                    RunHelperCmd("netsh.exe", $"advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_TCP\" dir=out action=block protocol=TCP remoteport=53 remoteip={lanExceptionsRange}");
+                    RunHelperCmd("netsh.exe", $"advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_UDP\" dir=out action=block protocol=UDP remoteport=53 remoteip={dnsLeakBlockRange}");
+                    RunHelperCmd("netsh.exe", $"advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_TCP\" dir=out action=block protocol=TCP remoteport=53 remoteip={dnsLeakBlockRange}");
                 }
                 // Flush DNS cache
                 RunHelperCmd("ipconfig.exe", "/flushdns");
@@ -239,8 +239,8 @@ namespace GarlaLia
                                            "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_Block_DNS_Leak_UDP\" >nul 2>&1\r\n" +
                                            "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_Block_DNS_Leak_TCP\" >nul 2>&1\r\n" +
                                            "findstr /C:\"10.64.0.0/16\" \"" + targetConf + "\" >nul 2>&1 && (\r\n" +
-                                           $"  netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_UDP\" dir=out action=block protocol=UDP remoteport=53 remoteip={lanExceptionsRange} >nul 2>&1\r\n" +
-                                           $"  netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_TCP\" dir=out action=block protocol=TCP remoteport=53 remoteip={lanExceptionsRange} >nul 2>&1\r\n" +
+                                           $"  netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_UDP\" dir=out action=block protocol=UDP remoteport=53 remoteip={dnsLeakBlockRange} >nul 2>&1\r\n" +
+                                           $"  netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_Block_DNS_Leak_TCP\" dir=out action=block protocol=TCP remoteport=53 remoteip={dnsLeakBlockRange} >nul 2>&1\r\n" +
                                            ")\r\n" +
                                            "sc.exe start \"WireGuardTunnel$lanvaria0\" >nul 2>&1\r\n" +
                                            "ipconfig.exe /flushdns >nul 2>&1\r\n";
@@ -268,15 +268,15 @@ namespace GarlaLia
                     RunHelperCmd("schtasks.exe", $"/Create /TN \"SWEEPRVPN_Disconnect\" /TR \"\\\"{disconnectCmd}\\\"\" /SC ONCE /ST 00:00 /RU \"SYSTEM\" /RL HIGHEST /F");
                     GrantScheduledTaskExecuteToUsers("SWEEPRVPN_Disconnect");
 
-                    string killCmd = Path.Combine(wgDir, "lanvaria_ks_on.cmd");
-                    string killScript = "@echo off\r\n" +
+                    string ksOnCmd = Path.Combine(wgDir, "lanvaria_ks_on.cmd");
+                    string ksOnScript = "@echo off\r\n" +
                                             "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_KillSwitch_Block\" >nul 2>&1\r\n" +
                                             "netsh.exe advfirewall firewall delete rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" >nul 2>&1\r\n" +
                                             "netsh.exe advfirewall firewall add rule name=\"LANVARIA_VPN_KillSwitch_IPv6\" dir=out action=block protocol=any remoteip=2000::/3 >nul 2>&1\r\n";
-                    File.WriteAllText(killCmd, killScript, new UTF8Encoding(false));
-                    RunHelperCmd("icacls.exe", $"\"{killCmd}\" /setowner \"SYSTEM\"");
-                    RunHelperCmd("icacls.exe", $"\"{killCmd}\" /inheritance:r /grant:r \"SYSTEM:(F)\" \"Administrators:(F)\" \"*S-1-5-32-545:(RX)\"");
-                    RunHelperCmd("schtasks.exe", $"/Create /TN \"SWEEPRVPN_KillSwitch_On\" /TR \"\\\"{killCmd}\\\"\" /SC ONCE /ST 00:00 /RU \"SYSTEM\" /RL HIGHEST /F");
+                    File.WriteAllText(ksOnCmd, ksOnScript, new UTF8Encoding(false));
+                    RunHelperCmd("icacls.exe", $"\"{ksOnCmd}\" /setowner \"SYSTEM\"");
+                    RunHelperCmd("icacls.exe", $"\"{ksOnCmd}\" /inheritance:r /grant:r \"SYSTEM:(F)\" \"Administrators:(F)\" \"*S-1-5-32-545:(RX)\"");
+                    RunHelperCmd("schtasks.exe", $"/Create /TN \"SWEEPRVPN_KillSwitch_On\" /TR \"\\\"{ksOnCmd}\\\"\" /SC ONCE /ST 00:00 /RU \"SYSTEM\" /RL HIGHEST /F");
                     GrantScheduledTaskExecuteToUsers("SWEEPRVPN_KillSwitch_On");
 
                     string ksDropCmd = Path.Combine(wgDir, "lanvaria_ks_drop.cmd");
