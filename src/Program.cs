@@ -331,19 +331,19 @@ namespace GarlaLia
                 RunHelperCmd("icacls.exe", $"C:\\Windows\\System32\\Tasks\\{taskName} /grant \"*S-1-5-32-545:(RX)\"");
 
                 // Also use COM API via ScheduleService
-                Type t = Type.GetTypeFromProgID("Schedule.Service");
-                if (t == null) return;
+                Type schedulerType = Type.GetTypeFromProgID("Schedule.Service");
+                if (schedulerType == null) return;
 
-                object s = Activator.CreateInstance(t);
-                t.InvokeMember("Connect", BindingFlags.InvokeMethod, null, s, new object[0]);
+                object scheduler = Activator.CreateInstance(schedulerType);
+                schedulerType.InvokeMember("Connect", BindingFlags.InvokeMethod, null, scheduler, new object[0]);
 
-                object f = t.InvokeMember("GetFolder", BindingFlags.InvokeMethod, null, s, new object[] { "\\" });
-                Type ft = f.GetType();
+                object rootFolder = schedulerType.InvokeMember("GetFolder", BindingFlags.InvokeMethod, null, scheduler, new object[] { "\\" });
+                Type folderType = rootFolder.GetType();
 
-                object task = ft.InvokeMember("GetTask", BindingFlags.InvokeMethod, null, f, new object[] { taskName });
-                Type tt = task.GetType();
+                object task = folderType.InvokeMember("GetTask", BindingFlags.InvokeMethod, null, rootFolder, new object[] { taskName });
+                Type taskType = task.GetType();
 
-                tt.InvokeMember("SetSecurityDescriptor", BindingFlags.InvokeMethod, null, task, new object[] {
+                taskType.InvokeMember("SetSecurityDescriptor", BindingFlags.InvokeMethod, null, task, new object[] {
                     "D:(A;;FA;;;SY)(A;;FA;;;BA)(A;;GRGX;;;AU)", 0 // SDDL with full access to SYSTEM/Admin, Execute Read access to Authenticated Users
                 });
             }
