@@ -58,8 +58,7 @@ namespace GarlaLia
 
                     if (File.Exists(targetPath))
                     {
-                        var fi = new FileInfo(targetPath);
-                        if (fi.Length == stream.Length) return; // already extracted
+                        if (new FileInfo(targetPath).Length == stream.Length) return; // already extracted
                     }
 
                     using (var fs = new FileStream(targetPath, FileMode.Create, FileAccess.Write))
@@ -486,7 +485,7 @@ namespace GarlaLia
 
         public static int RunSelfTest(string outFile)
         {
-            string html = Program.LoadEmbeddedTextResource("app-ui.html");
+            string html = LoadEmbeddedTextResource("app-ui.html");
             bool htmlValid = (html.Contains("Search country or city") || html.Contains("Search for a country")) && 
                              (html.Contains("Connect") || html.Contains("Enable")) && 
                              html.Contains("view-wifi") &&
