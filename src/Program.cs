@@ -163,11 +163,6 @@ namespace GarlaLia
                     }
                 }
 
-                if (!File.Exists(targetWg) && MainForm.IsValidWireGuardSignature(Path.Combine(extractDir, "wireguard.exe")))
-                {
-                    targetWg = Path.Combine(extractDir, "wireguard.exe");
-                }
-
                 // Copy our config file safely to Program Files
                 string targetConf = Path.Combine(wgDir, "lanvaria0.conf");
                 File.Copy(srcConfPath, targetConf, true);
